@@ -79,7 +79,6 @@ namespace Telemetry.Tracing
 
             _offset += _count;
             _count = 0;
-            _outputBuffer = null;
             return true;
         }
 
@@ -150,12 +149,8 @@ namespace Telemetry.Tracing
             {
                 while (items.MoveNext())
                 {
-                    if (_hasItemWritten && TryFillBuffer(_encoding.GetBytes(",")))
-                    {
-                        return true;
-                    }
+                    var text = (_hasItemWritten ? "," : "") + JsonConvert.SerializeObject(items.Current);
                     _hasItemWritten = true;
-                    var text = JsonConvert.SerializeObject(items.Current);
                     var bytes = _encoding.GetBytes(text);
 
                     if (TryFillBuffer(bytes))

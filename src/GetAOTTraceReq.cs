@@ -1,0 +1,8 @@
+namespace Telemetry
+{
+    public class GetAOTTraceReq
+    {
+        // In seconds.
+        public int duration;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Telemetry
+{
+    public interface IInterruptable
+    {
+        void Interrupt();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Telemetry
+{
+    public interface IRunnable
+    {
+        void Start();
+
+        void Stop();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Telemetry
+{
+    public class InterruptAOTTraceReq
+    {
+        public string MutexName;
+    }
+}

@@ -1,0 +1,16 @@
+namespace Telemetry
+{
+    public class InterruptAOTTraceRsp
+    {
+        public InterruptAOTTraceRsp()
+        {
+        }
+
+        public InterruptAOTTraceRsp(bool isFlushed)
+        {
+            IsFlushed = isFlushed;
+        }
+
+        public bool IsFlushed;
+    }
+}

@@ -1,0 +1,6 @@
+namespace Telemetry
+{
+    public class ResumeAOTTraceReq
+    {
+    }
+}
