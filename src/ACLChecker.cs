@@ -10,7 +10,7 @@ namespace Telemetry.Tracing
         public bool AllowAccess(WindowsIdentity identity)
         {
             var principal = new WindowsPrincipal(identity);
-            return (Configuration.Current.AotTraceAcl ?? Enumerable.Empty<string>()).Any(name =>
+            return Configuration.Current.AotTraceAcl.Any(name =>
                 string.Equals(name, identity.Name, StringComparison.OrdinalIgnoreCase) || principal.IsInRole(name));
         }
     }

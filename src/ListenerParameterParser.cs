@@ -8,7 +8,7 @@ namespace Telemetry.Collection
         // ListenerParameters is a list such as "trace=true;counters=false".
         public static bool IsListenerEnabled(string name)
         {
-            return (Configuration.Current.ListenerParameters ?? string.Empty)
+            return Configuration.Current.ListenerParameters
                 .Split(';')
                 .Select(entry => entry.Split('='))
                 .Any(pair => pair.Length == 2
