@@ -27,6 +27,7 @@ namespace Telemetry.NamedPipeWrapper
 
         public void Start()
         {
+            ServerStream = new NamedPipeServerStream(_pipeName, _direction, 1, PipeTransmissionMode.Byte);
             _thread = new Thread(Serve) { IsBackground = true };
             _thread.Start();
         }
@@ -34,7 +35,7 @@ namespace Telemetry.NamedPipeWrapper
         public void Stop()
         {
             _isStopped = true;
-            ServerStream?.Dispose();
+            ServerStream.Dispose();
             _thread.Join();
         }
 
@@ -52,7 +53,7 @@ namespace Telemetry.NamedPipeWrapper
 
         private void Serve()
         {
-            using (ServerStream = new NamedPipeServerStream(_pipeName, _direction, 1, PipeTransmissionMode.Byte))
+            using (ServerStream)
             {
                 while (!_isStopped)
                 {
