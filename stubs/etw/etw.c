@@ -22,7 +22,6 @@
 #define ERROR_ALREADY_EXISTS 183
 #define ERROR_WMI_INSTANCE_NOT_FOUND 4201
 
-#define EVENT_TRACE_CONTROL_QUERY 0
 #define EVENT_TRACE_CONTROL_STOP 1
 
 /* EVENT_TRACE_PROPERTIES: LogFileNameOffset follows the HANDLE LoggerThreadId at offset 104. */
@@ -72,6 +71,15 @@ static void to_utf8(const uint16_t *in, char *out, size_t size)
     out[n] = 0;
 }
 
+/* The session's file, named after it. */
+static void session_path(const uint16_t *name, char *path, size_t size)
+{
+    char dir[4096], utf8[1024];
+    sessions_dir(dir, sizeof dir);
+    to_utf8(name, utf8, sizeof utf8);
+    snprintf(path, size, "%s/%s", dir, utf8);
+}
+
 static int read_session(const char *path, session *s)
 {
     FILE *f = fopen(path, "r");
@@ -89,13 +97,12 @@ static int read_session(const char *path, session *s)
 /* By its name where one is given, else by its handle. */
 static int find_session(uint64_t handle, const uint16_t *name, session *s)
 {
-    char dir[4096], path[8192], utf8[1024];
-    sessions_dir(dir, sizeof dir);
+    char dir[4096], path[8192];
     if (name) {
-        to_utf8(name, utf8, sizeof utf8);
-        snprintf(path, sizeof path, "%s/%s", dir, utf8);
+        session_path(name, path, sizeof path);
         return read_session(path, s);
     }
+    sessions_dir(dir, sizeof dir);
     DIR *d = opendir(dir);
     struct dirent *e;
     int found = 0;
@@ -119,11 +126,9 @@ static void log_line(const session *s, const char *line)
 
 int StartTraceW(uint64_t *handle, const uint16_t *name, void *properties)
 {
-    char dir[4096], utf8[1024], path[8192], line[1100];
+    char path[8192];
     session s;
-    sessions_dir(dir, sizeof dir);
-    to_utf8(name, utf8, sizeof utf8);
-    snprintf(path, sizeof path, "%s/%s", dir, utf8);
+    session_path(name, path, sizeof path);
 
     int fd = open(path, O_WRONLY | O_CREAT | O_EXCL, 0666);
     if (fd < 0)
@@ -139,12 +144,10 @@ int StartTraceW(uint64_t *handle, const uint16_t *name, void *properties)
     fprintf(f, "%llu\n%s\n", (unsigned long long)s.handle, s.log_file);
     fclose(f);
 
-    if (s.log_file[0]) {
-        FILE *log = fopen(s.log_file, "w");
-        if (log)
-            fclose(log);
-        snprintf(line, sizeof line, "session %s started\n", utf8);
-        log_line(&s, line);
+    FILE *log = s.log_file[0] ? fopen(s.log_file, "w") : NULL;
+    if (log) {
+        fprintf(log, "session %s started\n", strrchr(path, '/') + 1);
+        fclose(log);
     }
     *handle = s.handle;
     return ERROR_SUCCESS;

@@ -62,7 +62,7 @@ namespace Telemetry.Tests
         [Fact]
         public void StartWaitsForCDFControlsSessionToEnd()
         {
-            Assert.Equal(0, TraceEventNativeMethods.StartTrace(out _, CDFControlSessionName, new EventTracePropertiesWrapper().NativePointer));
+            Assert.Equal(0, StartSession(CDFControlSessionName));
             _listener.Start();
             Assert.False(WaitFor(() => SessionRuns(SessionName), 2));
 
@@ -98,7 +98,7 @@ namespace Telemetry.Tests
             Assert.False(SessionRuns(SessionName));
 
             // CDFControl traces through the timer's first tick; at the next one after it has stopped, the session is back.
-            Assert.Equal(0, TraceEventNativeMethods.StartTrace(out _, CDFControlSessionName, new EventTracePropertiesWrapper().NativePointer));
+            Assert.Equal(0, StartSession(CDFControlSessionName));
             Assert.False(WaitFor(() => SessionRuns(SessionName), 65));
             ControlSession(CDFControlSessionName, TraceEventNativeMethods.EventTraceControl.Stop);
             Assert.True(WaitFor(() => SessionRuns(SessionName), 65));
@@ -155,6 +155,11 @@ namespace Telemetry.Tests
         private static bool SessionRuns(string sessionName)
         {
             return ControlSession(sessionName, TraceEventNativeMethods.EventTraceControl.Query) == 0;
+        }
+
+        private static int StartSession(string sessionName)
+        {
+            return TraceEventNativeMethods.StartTrace(out _, sessionName, new EventTracePropertiesWrapper().NativePointer);
         }
 
         private static int ControlSession(string sessionName, TraceEventNativeMethods.EventTraceControl control)
