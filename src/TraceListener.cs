@@ -55,6 +55,7 @@ namespace Telemetry.Tracing
         public void Stop()
         {
             _PipeServer.Stop();
+            stopResumeCollectionTimer();
 
             StopCollection();
         }
@@ -248,10 +249,13 @@ namespace Telemetry.Tracing
 
         private void mutexSafeWait(Mutex mutex, string caller)
         {
+            // Only wait for the holder to release the mutex: release it again at once.
             try {
                 mutex.WaitOne();
+                mutex.ReleaseMutex();
             } catch (AbandonedMutexException e) {
                 Trace.WriteLine(caller + " wait mutex raised AbandonedMutexException: " + e.Message);
+                mutex.ReleaseMutex();
             } catch (ObjectDisposedException e) {
                 Trace.WriteLine(caller + " wait mutex raised ObjectDisposedException: " + e.Message);
             } catch (InvalidOperationException e) {
@@ -344,6 +348,12 @@ namespace Telemetry.Tracing
         private void StopCollection()
         {
             Trace.WriteLine("StopCollection: Entry");
+
+            if (_collectionTask == null)
+            {
+                // the trace collection was never started.
+                return;
+            }
 
             _collectionTask.Wait();
 

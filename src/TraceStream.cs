@@ -219,6 +219,15 @@ namespace Telemetry.Tracing
             }
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _fileStream?.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         public override long Seek(long offset, SeekOrigin origin)
         {
             throw new NotSupportedException();

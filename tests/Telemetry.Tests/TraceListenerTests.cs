@@ -71,6 +71,33 @@ namespace Telemetry.Tests
         }
 
         [Fact]
+        public void StartWaitsForCDFControlsMutexAndLeavesItFree()
+        {
+            using (var mutex = new Mutex(true, @"Global\CDFControlInterruptAoTMutex"))
+            {
+                var start = new Thread(_listener.Start);
+                start.Start();
+                Assert.False(WaitFor(() => SessionRuns(SessionName), 2));
+
+                mutex.ReleaseMutex();
+                Assert.True(start.Join(10000));
+                Assert.True(WaitFor(() => SessionRuns(SessionName), 10));
+                Assert.True(mutex.WaitOne(0));
+                mutex.ReleaseMutex();
+            }
+        }
+
+        [Fact]
+        public void StopEndsAListenerWhoseSessionNeverStarted()
+        {
+            _configuration.Set("ListenerParameters", "trace=false");
+            _listener.Start();
+            Assert.False(SessionRuns(SessionName));
+
+            _listener.Stop();
+        }
+
+        [Fact]
         public void GetAOTTraceHandsTheFlushedFilesOfTheWindowToAllowedUsersOnly()
         {
             _listener.Start();
@@ -118,8 +145,12 @@ namespace Telemetry.Tests
                 Assert.True(Request<InterruptAOTTraceRsp>(MsgTypeInterruptAOTTraceReq, new InterruptAOTTraceReq { MutexName = "TelemetryTestsMutex" }).IsFlushed);
                 Assert.False(WaitFor(() => SessionRuns(SessionName), 2));
                 mutex.ReleaseMutex();
+                Assert.True(WaitFor(() => SessionRuns(SessionName), 10));
+
+                // The listener only waited for the mutex: it is free to be taken again.
+                Assert.True(mutex.WaitOne(0));
+                mutex.ReleaseMutex();
             }
-            Assert.True(WaitFor(() => SessionRuns(SessionName), 10));
         }
 
         [Fact]
