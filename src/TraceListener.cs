@@ -81,8 +81,7 @@ namespace Telemetry.Tracing
 
         void HandleRequest(object sender, MessageReceivedEventArgs<TelemetryServiceMessageTypes> evtArg)
         {
-            TelemetryServiceMessageTypes msgType = evtArg.MessageType;
-            switch (msgType)
+            switch (evtArg.MessageType)
             {
                 case TelemetryServiceMessageTypes.MsgTypeGetAOTTraceReq:
                     GetAOTTraceReq req = MessageReceivedEventArgs<TelemetryServiceMessageTypes>.Deserialize<GetAOTTraceReq>(evtArg.GetMessage());
@@ -219,8 +218,7 @@ namespace Telemetry.Tracing
         private bool isTraceSessionExist(string sessionName)
         {
             var eventTraceProperties = new EventTracePropertiesWrapper();
-            // EventTraceControl.Query = 0 
-            int result = TraceEventNativeMethods.ControlTrace(0, sessionName, eventTraceProperties.NativePointer, 0);
+            int result = TraceEventNativeMethods.ControlTrace(0, sessionName, eventTraceProperties.NativePointer, (uint)TraceEventNativeMethods.EventTraceControl.Query);
             return result == 0;
         }
 
