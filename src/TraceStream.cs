@@ -84,8 +84,6 @@ namespace Telemetry.Tracing
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            int c = count;
-
             if (_isEof)
             {
                 return 0;
@@ -98,10 +96,9 @@ namespace Telemetry.Tracing
             if (_isBegin)
             {
                 _isBegin = false;
-                var b = _encoding.GetBytes("[");
-                if (TryFillBuffer(b))
+                if (TryFillBuffer(_encoding.GetBytes("[")))
                 {
-                    return c;
+                    return count;
                 }
             }
 
@@ -109,7 +106,7 @@ namespace Telemetry.Tracing
             {
                 if (TryFillBuffer(_buffer))
                 {
-                    return c;
+                    return count;
                 }
                 _buffer = null;
             }
@@ -117,20 +114,20 @@ namespace Telemetry.Tracing
             if (GetMetaData())
             {
                 _outputBuffer = null;
-                return c;
+                return count;
             }
 
             if (CacheEnabled ? GetCachedTraces() : GetStreamedTrace())
             {
                 _outputBuffer = null;
-                return c;
+                return count;
             }
 
             _isEof = true;
             TryFillBuffer(_encoding.GetBytes("]"));
 
             _outputBuffer = null;
-            return c - _count;
+            return count - _count;
         }
 
         private bool GetMetaData()
