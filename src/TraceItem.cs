@@ -43,7 +43,7 @@ namespace Telemetry.Tracing
             // Copy Data
             if (UserDataLength > 0)
             {
-                IntPtr userDataPointer = Marshal.AllocHGlobal((int)UserDataLength);
+                IntPtr userDataPointer = Marshal.AllocHGlobal(UserDataLength);
                 TraceEventNativeMethods.FillMemory(userDataPointer, UserDataLength, 0);
                 Marshal.Copy(UserDataContents, 0, userDataPointer, UserDataLength);
                 Marshal.WriteIntPtr(rawData, 88 + IntPtr.Size, userDataPointer);
